@@ -352,4 +352,15 @@ namespace Aura.Logic
                 }
         }
     }
+
+    /// <summary>A spark that leaves the logs; X and Y in 0..1 of the scene, Heat 1 fresh to 0 cold.</summary>
+    public sealed class Ember
+    {
+        public float X { get; set; }
+        public float Y { get; set; }
+        public float Vx { get; set; }
+        public float Vy { get; set; }
+        public float Life { get; set; }
+        public float Heat { get; set; }
+    }
 }

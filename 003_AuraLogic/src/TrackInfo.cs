@@ -55,3 +55,5 @@ public sealed record TrackInfo
 }
 
 public sealed record MetaField(string Icon, string Label, string Value);
+
+public enum PlayState { Unknown, Closed, Opened, Changing, Stopped, Playing, Paused }
