@@ -69,4 +69,20 @@ float4 PS(O i) : SV_Target
     float3 rim = Pal[2].rgb * edge * (0.8 + Bands.x);
     return float4(col * diff * T.w + spec * Pal[3].rgb + rim, T.w);
 }";
+
+    /// <summary>
+    /// Stretches a premultiplied BGRA image over the whole viewport; Tint.x is its opacity. The 2D
+    /// styles and the song panel are drawn with it.
+    /// </summary>
+    public const string Blit = @"
+cbuffer B : register(b0) { float4 Tint; };
+Texture2D img : register(t0); SamplerState smp : register(s0);
+struct O { float4 pos : SV_Position; float2 uv : TEXCOORD0; };
+O VS(uint vid : SV_VertexID)
+{
+    float2 cs[6] = { float2(-1,-1), float2(-1,1), float2(1,1), float2(-1,-1), float2(1,1), float2(1,-1) };
+    float2 c = cs[vid];
+    O o; o.pos = float4(c, 0, 1); o.uv = float2(c.x * 0.5 + 0.5, 0.5 - c.y * 0.5); return o;
+}
+float4 PS(O i) : SV_Target { return img.Sample(smp, i.uv) * Tint.x; }";
 }
