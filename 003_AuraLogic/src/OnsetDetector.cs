@@ -25,8 +25,10 @@ public sealed class OnsetDetector
     {
         var hits = new float[3];
         ReadOnlySpan<float> x = [bass, mid, high];
+        // The first buffer only seeds the average: with nothing heard before, nothing is an onset.
+        if (double.IsNaN(_prev)) { x.CopyTo(_avg); _prev = seconds; return hits; }
         // The average follows in seconds, not calls, so the buffer size doesn't change the rule.
-        float k = double.IsNaN(_prev) ? 1 : 1 - MathF.Exp(-(float)(seconds - _prev) / AverageTime);
+        float k = 1 - MathF.Exp(-(float)(seconds - _prev) / AverageTime);
         _prev = seconds;
         for (int b = 0; b < 3; b++)
         {
