@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
 using Aura.Engine;
 using Aura.Logic;
 using Microsoft.UI;
@@ -443,7 +444,7 @@ public sealed class MainWindow : Window
     public static readonly (WallpaperStyle Style, string Name, string Caption, string File)[] Styles =
     {
         (WallpaperStyle.Modern,    "Modern",    "Flowing colour mesh and blurred album art", "modern"),
-        (WallpaperStyle.Third_D,   "3D",        "GPU particle field around a lit album-art card", "3d"),
+        (WallpaperStyle.ThreeD,    "3D",        "GPU particle field around a lit album-art card", "3d"),
         (WallpaperStyle.Fluid,     "Fluid",     "Swirling paint stirred by the music", "fluid"),
         (WallpaperStyle.Smoke,     "Smoke",     "Coloured smoke puffed out on the beat", "smoke"),
         (WallpaperStyle.Ink,       "Ink",       "Edge nozzles fire ink on bass, mids and highs", "ink"),
