@@ -78,8 +78,9 @@ namespace Aura.Logic
         public bool IsLog(int x, int y) => Log[I(x + 1, y + 1)];
         public float TotalHeat()
         {
+            // Only the interior counts; the halo repeats the edge cells.
             float s = 0;
-            for (int i = 0; i < _t.Length; i++) s += _t[i];
+            for (int j = 1; j <= H; j++) for (int i = 1; i <= W; i++) s += _t[I(i, j)];
             return s;
         }
         public float LogGlow()
@@ -229,8 +230,8 @@ namespace Aura.Logic
 
         void Advect(int bnd, float[] d, float[] d0, float[] u, float[] v, float dt)
         {
-            // The expression reduces to dt, so the back-trace distance is 0.5 * dt * dt * velocity
-            // in cells.
+            // The expression reduces to dt, so the back-trace distance is 0.5 * dt * velocity in
+            // cells.
             float dt0 = dt * W * 0.01f * 100f / W;
             for (int j = 1; j <= H; j++)
                 for (int i = 1; i <= W; i++)
@@ -238,8 +239,8 @@ namespace Aura.Logic
                     int c = I(i, j);
                     // Clamping to 0.5..N+0.5 keeps the four bilinear samples inside the padded
                     // grid, including the halo.
-                    float x = System.Math.Clamp(i - dt * u[c] * 0.5f * dt0, 0.5f, W + 0.5f);
-                    float y = System.Math.Clamp(j - dt * v[c] * 0.5f * dt0, 0.5f, H + 0.5f);
+                    float x = System.Math.Clamp(i - u[c] * 0.5f * dt0, 0.5f, W + 0.5f);
+                    float y = System.Math.Clamp(j - v[c] * 0.5f * dt0, 0.5f, H + 0.5f);
                     int i0 = (int)x, j0 = (int)y; float s = x - i0, t = y - j0;
                     d[c] = (1 - s) * ((1 - t) * d0[I(i0, j0)] + t * d0[I(i0, j0 + 1)]) +
                            s * ((1 - t) * d0[I(i0 + 1, j0)] + t * d0[I(i0 + 1, j0 + 1)]);

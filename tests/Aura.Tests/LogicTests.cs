@@ -72,9 +72,10 @@ public class SimulationTests
         Assert.NotEmpty(fire.Embers);
         // Heat above the logs: rows between the top of the logs and the middle of the scene.
         int logTop = Enumerable.Range(0, fire.H).First(y => Enumerable.Range(0, fire.W).Any(x => fire.IsLog(x, y)));
-        float heat = 0;
-        for (int y = logTop - 12; y < logTop; y++) for (int x = 0; x < fire.W; x++) heat += fire.Temperature(x, y);
-        Assert.True(heat > 1f, $"heat above the logs {heat}");
+        float Heat(int from, int to) { float s = 0; for (int y = from; y < to; y++) for (int x = 0; x < fire.W; x++) s += fire.Temperature(x, y); return s; }
+        Assert.True(Heat(logTop - 12, logTop) > 1f, $"heat above the logs {Heat(logTop - 12, logTop)}");
+        // The flow carries the heat up: a second after the jets it stands 20 to 40 rows above the logs.
+        Assert.True(Heat(logTop - 40, logTop - 20) > 1f, $"heat high above the logs {Heat(logTop - 40, logTop - 20)}");
 
         var px = new byte[fire.W * fire.H * 4];
         fire.WriteBgra(px, Palette.Nebula);
