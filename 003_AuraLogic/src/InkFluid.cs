@@ -57,8 +57,9 @@ namespace Aura.Logic
         /// Total injected color still on the canvas.
         public float TotalInk()
         {
+            // Only the interior counts; the halo repeats the edge cells.
             float s = 0;
-            for (int i = 0; i < _r.Length; i++) s += _r[i] + _g[i] + _b[i];
+            for (int y = 0; y < H; y++) for (int x = 0; x < W; x++) s += Density(x, y);
             return s;
         }
 
