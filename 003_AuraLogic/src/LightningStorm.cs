@@ -10,6 +10,7 @@ public sealed class LightningStorm
 {
     readonly System.Random _rng;
     double _lastFlicker;
+    float _jitter = 1f;
     int _color;
 
     public LightningStorm(int seed = 7) => _rng = new System.Random(seed);
@@ -106,11 +107,12 @@ public sealed class LightningStorm
         Flash = MathF.Max(0, Flash - dt * 3.5f);
         Bolts.RemoveAll(b => now - b.Born > b.Life);
         // Near-silent energy flickers every 2.5 s on average; otherwise the interval drops from 6
-        // s at zero energy to 1 s at full energy, jittered by 0.6 to 1.4.
+        // s at zero energy to 1 s at full energy, jittered by 0.6 to 1.4, rolled once per flicker.
         double interval = energy < 0.08f ? 2.5 : 6f - energy * 5f;
-        if (now - _lastFlicker > interval * R(0.6f, 1.4f))
+        if (now - _lastFlicker > interval * _jitter)
         {
             _lastFlicker = now;
+            _jitter = R(0.6f, 1.4f);
             Flash = MathF.Max(Flash, 0.06f + 0.06f * energy);
             FlashAt = new Vector2(R(0.1f, 0.9f), R(0.05f, 0.3f));
         }
