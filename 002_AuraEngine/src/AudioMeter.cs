@@ -38,15 +38,24 @@ public sealed class AudioMeter : IDisposable
             var cap = new WasapiLoopbackCapture();
             cap.DataAvailable += OnData;
             // A stop without an exception leaves Error untouched, so only a failed capture is
-            // reported.
-            cap.RecordingStopped += (_, e) => { if (e.Exception != null) Error = e.Exception.GetType().Name; };
-            cap.StartRecording();
+            // reported. A failed capture also gives up the field and its device, so Running turns
+            // false and the next Start builds a new one.
+            cap.RecordingStopped += (_, e) =>
+            {
+                if (e.Exception == null) return;
+                Error = e.Exception.GetType().Name;
+                if (Interlocked.CompareExchange(ref _cap, null, cap) == cap) cap.Dispose();
+            };
+            // The field is set before the start, so a capture that fails at once still finds it.
             _cap = cap;
+            cap.StartRecording();
             Error = null;
         }
         catch (Exception e)
         {
             Error = e.GetType().Name;
+            // A capture whose start threw is released here, since nothing else will.
+            _cap?.Dispose();
             _cap = null;
         }
     }
