@@ -21,7 +21,8 @@ public static class Startup
         }
     }
 
-    /// <summary>Returns the state that was actually achieved.</summary>
+    /// <summary>Returns whether the requested state, on or off, was reached; false when Windows refused it or
+    /// anything threw.</summary>
     public static async Task<bool> SetAsync(bool enable)
     {
         try
