@@ -200,6 +200,8 @@ public sealed class AuraEngine : IDisposable
                     _host.Attach(_hwnd, Native.VirtualScreen());
                     views = Views(out int nw, out int nh);
                     rr = new Renderer(_hwnd, nw, nh);
+                    // The new renderer has no cover yet: empty keys send it the song's or the demo's.
+                    seenArt = -1; trackKey = "";
                 }
                 else
                 {
@@ -345,7 +347,8 @@ public sealed class AuraEngine : IDisposable
                 Thread.Sleep(500);
                 views = Views(out int nw, out int nh);
                 rr = new Renderer(_hwnd, nw, nh);
-                trackKey = "\u0001"; // Force a palette retune and re-derive anything device bound.
+                // Force a palette retune and send the cover to the new renderer.
+                seenArt = -1; trackKey = "";
                 continue;
             }
 
