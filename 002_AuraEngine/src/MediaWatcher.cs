@@ -33,8 +33,8 @@ public sealed class MediaWatcher : IDisposable
             _mgr = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
             // Event handlers discard the task; exceptions inside RefreshAsync are caught and
             // stored in Error instead of surfacing.
-            _mgr.CurrentSessionChanged += (_, _) => _ = HookAsync();
-            _mgr.SessionsChanged += (_, _) => _ = HookAsync();
+            _mgr.CurrentSessionChanged += OnSessions;
+            _mgr.SessionsChanged += OnSessions;
             await HookAsync();
             // Poll as a backstop: the events above can miss a page whose first session pauses before its metadata loads.
             _poll = new Timer(_ => _ = RefreshAsync(false), null, 1000, 1000);
@@ -49,18 +49,22 @@ public sealed class MediaWatcher : IDisposable
         // session, s is null and the track is cleared.
         var s = _mgr?.GetCurrentSession()
                 ?? _mgr?.GetSessions().FirstOrDefault(x => x.GetPlaybackInfo()?.PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing);
-        if (s != _session)
-        {
-            // Handlers come off the old session before the switch so its events stop triggering
-            // refreshes for a session no longer followed.
-            if (_session != null) { _session.MediaPropertiesChanged -= OnProps; _session.PlaybackInfoChanged -= OnInfo; _session.TimelinePropertiesChanged -= OnInfo; }
-            _session = s;
-            if (s != null) { s.MediaPropertiesChanged += OnProps; s.PlaybackInfoChanged += OnInfo; s.TimelinePropertiesChanged += OnInfo; }
-        }
+        // The swap runs under the lock, because the manager's two events can call this at once on
+        // different threads.
+        lock (_lock)
+            if (s != _session)
+            {
+                // Handlers come off the old session before the switch so its events stop triggering
+                // refreshes for a session no longer followed.
+                if (_session != null) { _session.MediaPropertiesChanged -= OnProps; _session.PlaybackInfoChanged -= OnInfo; _session.TimelinePropertiesChanged -= OnInfo; }
+                _session = s;
+                if (s != null) { s.MediaPropertiesChanged += OnProps; s.PlaybackInfoChanged += OnInfo; s.TimelinePropertiesChanged += OnInfo; }
+            }
         // Always refresh with properties, even when the session is unchanged, because the events
         // that call this may mean its metadata changed.
         await RefreshAsync(props: true);
     }
+    private void OnSessions(GlobalSystemMediaTransportControlsSessionManager m, object e) => _ = HookAsync();
     private void OnProps(GlobalSystemMediaTransportControlsSession s, MediaPropertiesChangedEventArgs e) => _ = RefreshAsync(true);
     private void OnInfo(GlobalSystemMediaTransportControlsSession s, object e) => _ = RefreshAsync(false);
 
@@ -117,7 +121,8 @@ public sealed class MediaWatcher : IDisposable
             // so repeated property bursts for one track reuse the existing pixels.
             if (props && pr?.Thumbnail is not null && key != _lastThumbKey)
             {
-                img = await DecodeAsync(pr.Thumbnail, key); keep = false; _lastThumbKey = key;
+                // A failed decode records no key, so the next property refresh tries the cover again.
+                img = await DecodeAsync(pr.Thumbnail, key); keep = false; _lastThumbKey = img is null ? "" : key;
             }
             else if (pr?.Thumbnail is null && props) { keep = false; _lastThumbKey = ""; }
             // With keep, ArtKey mirrors the art already published; otherwise it takes the freshly
@@ -166,6 +171,15 @@ public sealed class MediaWatcher : IDisposable
         }
         catch { return null; }
     }
-    /// <summary>Stops the 1-second poll timer.</summary>
-    public void Dispose() { _poll?.Dispose(); _poll = null; }
+    /// <summary>Stops the 1-second poll timer and takes the handlers off the manager and the followed session.</summary>
+    public void Dispose()
+    {
+        _poll?.Dispose(); _poll = null;
+        if (_mgr != null) { _mgr.CurrentSessionChanged -= OnSessions; _mgr.SessionsChanged -= OnSessions; }
+        lock (_lock)
+        {
+            if (_session != null) { _session.MediaPropertiesChanged -= OnProps; _session.PlaybackInfoChanged -= OnInfo; _session.TimelinePropertiesChanged -= OnInfo; }
+            _session = null;
+        }
+    }
 }
