@@ -183,7 +183,8 @@ public partial class App : Microsoft.UI.Xaml.Application
     {
         if (!TestInstance)
         {
-            try { Settings.Save(_settingsPath); } catch { }
+            // A failed save is logged; the change still applies for this run.
+            try { Settings.Save(_settingsPath); } catch (Exception e) { Out("settings not saved: " + e.Message); }
         }
         Engine?.Apply(Settings);
     }
