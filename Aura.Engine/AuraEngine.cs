@@ -7,7 +7,7 @@ namespace Aura.Engine;
 
 public sealed class AuraEngine : IDisposable
 {
-    private readonly EngineOptions _o;
+    private readonly EngineOptions _options;
     private readonly MediaWatcher _media = new();
     private readonly AudioMeter _audio = new();
     private readonly WallpaperHost _host = new();
@@ -34,9 +34,9 @@ public sealed class AuraEngine : IDisposable
 
     public event Action? Exited;
 
-    public AuraEngine(EngineOptions o, AuraSettings s)
+    public AuraEngine(EngineOptions options, AuraSettings s)
     {
-        _o = o;
+        _options = options;
         _settings = s;
         _thread = new Thread(Run) { Name = "Aura render", IsBackground = true };
         _thread.SetApartmentState(ApartmentState.STA);
@@ -45,7 +45,7 @@ public sealed class AuraEngine : IDisposable
     public void Start() => _thread.Start();
     public void Apply(AuraSettings s) => _settings = s.Clone();
     public AuraSettings Settings => _settings;
-    private void Log(string s) => _o.Log?.Invoke(s);
+    private void Log(string s) => _options.Log?.Invoke(s);
 
     private nint CreateWindow()
     {
@@ -62,13 +62,13 @@ public sealed class AuraEngine : IDisposable
         };
         Native.RegisterClassEx(ref wc);
 
-        if (_o.Windowed is { } wh)
-            return Native.CreateWindowEx(0x08000080u /*WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW*/, wc.lpszClassName,
+        if (_options.Windowed is { } wh)
+            return Native.CreateWindowEx((uint)(Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW), wc.lpszClassName,
                 "Aura (test instance)", unchecked((int)0x90000000) /*WS_POPUP | WS_VISIBLE*/,
                 -32000, -32000, wh.W, wh.H, 0, 0, wc.hInstance, 0); // Parked off-screen. Never an interactive desktop.
         var vs = Native.VirtualScreen();
-        return Native.CreateWindowEx(0x08000080u /*WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW*/, wc.lpszClassName,
-            "Aura wallpaper", unchecked((int)0x80000000) /*WS_POPUP*/, vs.Left, vs.Top, vs.Width, vs.Height,
+        return Native.CreateWindowEx((uint)(Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW), wc.lpszClassName,
+            "Aura wallpaper", Native.WS_POPUP, vs.Left, vs.Top, vs.Width, vs.Height,
             0, 0, wc.hInstance, 0);
     }
 
@@ -78,7 +78,7 @@ public sealed class AuraEngine : IDisposable
     /// </summary>
     private List<MonitorView> Views(out int w, out int h)
     {
-        if (_o.Windowed is { } wh)
+        if (_options.Windowed is { } wh)
         {
             Native.GetClientRect(_hwnd, out var rc);
             w = rc.Width; h = rc.Height;
@@ -95,8 +95,8 @@ public sealed class AuraEngine : IDisposable
             // WorkView is the one with an origin. Copying Work.Width into a full
             // RectangleF leaves X=Y=0, which pushed every non-primary monitor's
             // reserved bottom band off its own screen.
-            var cav = new RectangleF(m.Work.Left - vs.Left, m.Work.Top - vs.Top, m.Work.Width, m.Work.Height);
-            list.Add(new MonitorView(full, cav, Math.Clamp(m.Scale, 0.75f, 3f)));
+            var work = new RectangleF(m.Work.Left - vs.Left, m.Work.Top - vs.Top, m.Work.Width, m.Work.Height);
+            list.Add(new MonitorView(full, work, Math.Clamp(m.Scale, 0.75f, 3f)));
         }
         return list;
     }
@@ -107,48 +107,48 @@ public sealed class AuraEngine : IDisposable
         // so "30 fps" actually lands on 25 to 31 and the cost varies run to run.
         Native.timeBeginPeriod(1);
 
-        Renderer? rr = null;
+        Renderer? renderer = null;
         try
         {
             // This waits up to 5 s for media hookup, then carries on even if it hasn't finished.
-            if (!_o.ForceIdle && !_o.Demo) _media.StartAsync().Wait(5000);
+            if (!_options.ForceIdle && !_options.Demo) _media.StartAsync().Wait(5000);
             _hwnd = CreateWindow();
-            if (_o.Windowed == null)
+            if (_options.Windowed == null)
             {
                 var attached = _host.Attach(_hwnd, Native.VirtualScreen());
                 Log($"host: {_host.Mode} attached={attached} (details: {WallpaperHost.LogPath})");
                 if (!attached) Status = "couldn't attach to the desktop, retrying";
             }
             var views = Views(out int w, out int h);
-            rr = new Renderer(_hwnd, w, h);
-            Adapter = rr.Adapter;
+            renderer = new Renderer(_hwnd, w, h);
+            Adapter = renderer.Adapter;
             Log($"adapter: {Adapter}  size {w}x{h}  monitors {views.Count}");
             Status = "running";
             // The renderer is passed by ref because the loop replaces it after a device loss or a
             // re-attach, so the finally block disposes the current one.
-            Loop(ref rr!, views);
+            Loop(ref renderer!, views);
         }
         catch (Exception e) { Status = "error: " + e.GetType().Name + ": " + e.Message; Log(Status); }
         finally
         {
             // Teardown order is renderer first, then audio and media, then restoring the host
             // before destroying the window it was parented to.
-            rr?.Dispose();
+            renderer?.Dispose();
             _audio.Stop();
             _media.Dispose();
-            if (_o.Windowed == null) _host.Restore();
+            if (_options.Windowed == null) _host.Restore();
             if (_hwnd != 0) Native.DestroyWindow(_hwnd);
             Native.timeEndPeriod(1);
             Exited?.Invoke();
         }
     }
 
-    private void Loop(ref Renderer rr, List<MonitorView> views)
+    private void Loop(ref Renderer renderer, List<MonitorView> views)
     {
         var clk = Stopwatch.StartNew();
         // nextCheck starts at -10 so the first pass runs the once-a-second checks straight away.
         // shotAt -1 means no shot is taken.
-        double last = 0, nextCheck = -10, shotAt = _o.ShotPath != null ? _o.ShotAfter : -1;
+        double last = 0, nextCheck = -10, shotAt = _options.ShotPath != null ? _options.ShotAfter : -1;
         bool shotDone = false;
         var pal = Palette.Nebula;
         var palTarget = Palette.Nebula;
@@ -157,7 +157,7 @@ public sealed class AuraEngine : IDisposable
         int seenArt = -1;
         var track = new TrackInfo();
         var demoArtAt = DateTimeOffset.Now;
-        if (_o.Demo) track = Demo.Track(demoArtAt);
+        if (_options.Demo) track = Demo.Track(demoArtAt);
 
         double acc = 0; int frames = 0; double tLast = 0;
         var synth = new SyntheticBeats();
@@ -183,23 +183,23 @@ public sealed class AuraEngine : IDisposable
                 paused = PauseReason != null;
                 // Explorer has been seen to re-raise WorkerW after a teams call; the z-list
                 // shows it sitting above our window while we keep drawing.
-                if (_o.Windowed == null && _host.Covered)
+                if (_options.Windowed == null && _host.Covered)
                 {
                     _host.FixZ();
                     Log("wallpaper layer was raised above us, fixed z-order");
                 }
 
-                if (_o.Windowed == null && !_host.StillAttached && !_stop)
+                if (_options.Windowed == null && !_host.StillAttached && !_stop)
                 {
                     Log("desktop changed, re-attaching");
                     // The renderer is bound to the old window, so it is disposed before a new
                     // window and renderer replace it.
-                    rr.Dispose();
+                    renderer.Dispose();
                     if (Native.IsWindow(_hwnd)) Native.DestroyWindow(_hwnd);
                     _hwnd = CreateWindow();
                     _host.Attach(_hwnd, Native.VirtualScreen());
                     views = Views(out int nw, out int nh);
-                    rr = new Renderer(_hwnd, nw, nh);
+                    renderer = new Renderer(_hwnd, nw, nh);
                     // The new renderer has no cover yet: empty keys send it the song's or the demo's.
                     seenArt = -1; trackKey = "";
                 }
@@ -211,18 +211,18 @@ public sealed class AuraEngine : IDisposable
                     if (n.Count != views.Count || !n.SequenceEqual(views))
                     {
                         views = n;
-                        if (_o.Windowed == null) _host.Attach(_hwnd, Native.VirtualScreen());
-                        rr.Resize(w, h);
+                        if (_options.Windowed == null) _host.Attach(_hwnd, Native.VirtualScreen());
+                        renderer.Resize(w, h);
                     }
                 }
 
                 // Loopback runs only when a real song is playing and nothing is paused. Otherwise
                 // synthetic beats drive the frame.
-                bool want = s.AudioReactive && !paused && !_o.Demo && track.HasSong;
+                bool want = s.AudioReactive && !paused && !_options.Demo && track.HasSong;
                 if (want && !_audio.Running) _audio.Start();
                 else if (!want && _audio.Running) _audio.Stop();
 
-                if (_o.ExitAfter > 0 && t > _o.ExitAfter) _stop = true;
+                if (_options.ExitAfter > 0 && t > _options.ExitAfter) _stop = true;
             }
 
             // While paused, the loop only pumps messages every 250 ms, unless a pending --shot
@@ -236,19 +236,19 @@ public sealed class AuraEngine : IDisposable
                 continue;
             }
 
-            if (!_o.Demo && !_o.ForceIdle && _media.Version != seenArt)
+            if (!_options.Demo && !_options.ForceIdle && _media.Version != seenArt)
             {
                 seenArt = _media.Version;
                 track = _media.Track;
-                rr.SetArt(_media.Art);
+                renderer.SetArt(_media.Art);
             }
-            if (_o.Demo && trackKey == "")
+            if (_options.Demo && trackKey == "")
             {
                 var demo = Demo.Art(320);
-                rr.SetArt((demo, 320, 320, "demo"));
+                renderer.SetArt((demo, 320, 320, "demo"));
             }
 
-            bool wantSong = !_o.ForceIdle && track.HasSong;
+            bool wantSong = !_options.ForceIdle && track.HasSong;
             // An empty key means idle, so a song or cover change, or going idle, retunes the
             // palette exactly once.
             var key = wantSong ? track.SongKey + "|" + track.ArtKey : "";
@@ -256,7 +256,7 @@ public sealed class AuraEngine : IDisposable
             {
                 trackKey = key;
                 if (!wantSong) palTarget = Palette.Nebula;
-                else if (_o.Demo) palTarget = PaletteExtractor.Extract(Demo.Art(320), 320, 320);
+                else if (_options.Demo) palTarget = PaletteExtractor.Extract(Demo.Art(320), 320, 320);
                 else if (_media.Art is var (a, aw, ah, _)) palTarget = PaletteExtractor.Extract(a, aw, ah);
                 else
                 {
@@ -283,7 +283,7 @@ public sealed class AuraEngine : IDisposable
             // ---- audio
             var tuning = s.TuningFor(s.Style);
             _audio.Sensitivity = (float)tuning.Sensitivity;
-            var paused2 = wantSong && track.Status == PlayState.Paused;
+            var songPaused = wantSong && track.Status == PlayState.Paused;
             float level, bass, mid, high;
             List<(Band, float)> hits;
             // Near-silence on loopback falls back to synthetic beats, so quiet passages still
@@ -296,14 +296,14 @@ public sealed class AuraEngine : IDisposable
             else
             {
                 if (_audio.Running) _audio.TakeHits(); // Don't let the queue grow behind a slow spell.
-                synth.Strength = (_o.Demo ? 1f : 0.55f) * (float)Math.Clamp(tuning.Sensitivity, 0.5, 1.5);
-                (level, bass, mid, high, hits) = paused2 ? (0, 0, 0, 0, new()) : synth.Step(t);
+                synth.Strength = (_options.Demo ? 1f : 0.55f) * (float)Math.Clamp(tuning.Sensitivity, 0.5, 1.5);
+                (level, bass, mid, high, hits) = songPaused ? (0, 0, 0, 0, new()) : synth.Step(t);
             }
 
             var input = new FrameInput
             {
                 Style = s.Style,
-                Track = _o.Demo ? track with { PositionUpdated = demoArtAt } : track,
+                Track = _options.Demo ? track with { PositionUpdated = demoArtAt } : track,
                 Palette = pal,
                 SongMix = songMix,
                 Time = t,
@@ -324,29 +324,29 @@ public sealed class AuraEngine : IDisposable
             long ft0 = Stopwatch.GetTimestamp();
             try
             {
-                rr.Render(input);
+                renderer.Render(input);
                 if (shotAt > 0 && !shotDone && t >= shotAt)
                 {
                     shotDone = true;
-                    SaveShot(rr.ReadBack(), _o.ShotPath!);
+                    SaveShot(renderer.ReadBack(), _options.ShotPath!);
                 }
                 var p = _snapshotPath;
                 if (p != null)
                 {
                     _snapshotPath = null;
-                    bool ok = SaveShot(rr.ReadBack(), p) && SetStaticWallpaper(p);
+                    bool ok = SaveShot(renderer.ReadBack(), p) && SetStaticWallpaper(p);
                     (_snapshotDone, var cb) = (null, _snapshotDone);
                     cb?.Invoke(ok);
                 }
-                rr.Present();
+                renderer.Present();
             }
             catch (SharpGen.Runtime.SharpGenException e)
             {
                 Log("device lost: " + e.Message);
-                rr.Dispose();
+                renderer.Dispose();
                 Thread.Sleep(500);
                 views = Views(out int nw, out int nh);
-                rr = new Renderer(_hwnd, nw, nh);
+                renderer = new Renderer(_hwnd, nw, nh);
                 // Force a palette retune and send the cover to the new renderer.
                 seenArt = -1; trackKey = "";
                 continue;
@@ -358,7 +358,7 @@ public sealed class AuraEngine : IDisposable
             {
                 AvgFrameMs = acc / Math.Max(1, frames);
                 Fps = frames / (t - tLast);
-                if (_o.Stats) Log($"stats fps={Fps:0.0} frameMs={AvgFrameMs:0.00} style={s.Style} song={wantSong} audio={(_audio.Running ? "loopback" : "synthetic")} pause={PauseReason ?? "none"} host={_host.Mode} covered={_host.Covered}");
+                if (_options.Stats) Log($"stats fps={Fps:0.0} frameMs={AvgFrameMs:0.00} style={s.Style} song={wantSong} audio={(_audio.Running ? "loopback" : "synthetic")} pause={PauseReason ?? "none"} host={_host.Mode} covered={_host.Covered}");
                 (acc, frames, tLast) = (0, 0, t);
             }
 
@@ -394,7 +394,7 @@ public sealed class AuraEngine : IDisposable
                 int style = Native.GetWindowLong(fg, Native.GWL_STYLE);
                 // A window counts as framed only with the full caption style, meaning both border
                 // and title bits, or when maximized.
-                bool framed = (style & 0x00C00000 /*WS_CAPTION*/) == 0x00C00000 || (style & 0x01000000 /*WS_MAXIMIZE*/) != 0;
+                bool framed = (style & Native.WS_CAPTION) == Native.WS_CAPTION || (style & 0x01000000 /*WS_MAXIMIZE*/) != 0;
                 bool shellish = cls is "Progman" or "WorkerW" or "Shell_TrayWnd";
                 // Neither captioned nor maximized, yet covering a whole monitor:
                 // someone's borderless fullscreen.
@@ -473,7 +473,7 @@ public sealed class AuraEngine : IDisposable
     {
         // Only the windowed test instance closes on WM_CLOSE. The wallpaper window ignores it and
         // lets it fall through to DefWindowProc.
-        if (m == Native.WM_CLOSE && _o.Windowed != null) { _stop = true; return 0; }
+        if (m == Native.WM_CLOSE && _options.Windowed != null) { _stop = true; return 0; }
         if (m == Native.WM_ERASEBKGND) return 1; // We fill every pixel ourselves.
         return Native.DefWindowProc(h, m, w, l);
     }

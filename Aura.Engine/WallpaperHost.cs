@@ -17,8 +17,8 @@ public sealed class WallpaperHost
     private nint _hwnd;
     private readonly StringBuilder _log = new();
     public static readonly string LogPath = Path.Combine(Path.GetTempPath(), "aura-attach.log");
-    private void L(string s) => _log.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {s}");
-    private static string D(nint h)
+    private void Log(string s) => _log.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {s}");
+    private static string Describe(nint h)
     {
         if (h == 0) return "0";
         var cls = Native.ClassName(h);
@@ -47,7 +47,7 @@ public sealed class WallpaperHost
                        | Native.WS_EX_NOACTIVATE) & ~(Native.WS_EX_APPWINDOW | 0x00000201);        // also CLIENTEDGE, DLGMODALFRAME
 
         var progman = Native.FindWindow("Progman", null);
-        L("Progman " + D(progman));
+        Log("Progman " + Describe(progman));
         if (progman == 0) return Fail(hwnd, "no Progman");
 
         // Ask Progman to spawn the wallpaper WorkerW, in the plain form and both 0x0D forms.
@@ -56,14 +56,14 @@ public sealed class WallpaperHost
         Native.SendMessageTimeout(progman, Native.WM_SPAWN_WORKER, 0x0d, 1, 0, 1000, out _);
 
         for (var c = Native.GetWindow(progman, Native.GW_CHILD); c != 0; c = Native.GetWindow(c, Native.GW_HWNDNEXT))
-            L("  progman child " + D(c));                                               // 24H2 child order
+            Log("  progman child " + Describe(c));                                      // 24H2 child order
 
         // --- 24H2: wallpaper workerw under Progman directly, next to the icons host ---
         _defView = Native.FindWindowEx(progman, 0, "SHELLDLL_DefView", null);
         if (_defView != 0)
         {
             _workerW = Native.FindWindowEx(progman, 0, "WorkerW", null);   // the bare one = wallpaper
-            L("24H2 layout: DefView " + D(_defView) + " WorkerW " + D(_workerW));
+            Log("24H2 layout: DefView " + Describe(_defView) + " WorkerW " + Describe(_workerW));
             // Child of the wallpaper WorkerW by default; AURA_HOST=progman or nolayer hosts the
             // window in Progman itself, between DefView and the WorkerW.
             Native.SetWindowLong(hwnd, Native.GWL_STYLE, style);
@@ -104,7 +104,7 @@ public sealed class WallpaperHost
             {
                 if (Native.FindWindowEx(top, 0, "SHELLDLL_DefView", null) != 0)
                 {
-                    L("icons host " + D(top));
+                    Log("icons host " + Describe(top));
                     // Searching top-level windows after the icons host finds the WorkerW that sits
                     // directly below it.
                     worker = Native.FindWindowEx(0, top, "WorkerW", null);                 // the sibling that shows through
@@ -113,7 +113,7 @@ public sealed class WallpaperHost
                 }
                 return true;
             }, 0);
-            L("classic wallpaper WorkerW " + D(worker));
+            Log("classic wallpaper WorkerW " + Describe(worker));
             if (worker == 0) return Fail(hwnd, "no wallpaper WorkerW found");
             _workerW = worker;
             Native.SetWindowLong(hwnd, Native.GWL_STYLE, style);
@@ -130,9 +130,9 @@ public sealed class WallpaperHost
         Native.ShowWindow(hwnd, Native.SW_SHOWNOACTIVATE);
         // Showing the window can reorder siblings, so the Progman z-order is reapplied afterwards.
         FixZ();
-        L("attached " + D(hwnd) + " mode=" + Mode);
+        Log("attached " + Describe(hwnd) + " mode=" + Mode);
         for (var c = Native.GetWindow(Parent, Native.GW_CHILD); c != 0; c = Native.GetWindow(c, Native.GW_HWNDNEXT))
-            L("  parent child " + D(c));
+            Log("  parent child " + Describe(c));
         Flush();
         return true;
     }
@@ -144,7 +144,7 @@ public sealed class WallpaperHost
         // window.
         Native.SetParent(hwnd, 0);     // back to a top-level window so we don't leave it stranded
         Mode = "attach failed: " + why;
-        L(Mode); Flush();
+        Log(Mode); Flush();
         return false;
     }
     /// <summary>
