@@ -40,7 +40,7 @@ namespace Aura.Logic
 
             // Three crossed logs low in the scene, nudged apart so air gets
             // between them: a coal heart the bass drum feeds.
-            bool Rod(float x0, float y0, float x1, float y1, float r)
+            void Rod(float x0, float y0, float x1, float y1, float r)
             {
                 for (int j = 1; j <= H; j++)
                     for (int i = 1; i <= W; i++)
@@ -49,13 +49,12 @@ namespace Aura.Logic
                         float dx = x1 - x0, dy = y1 - y0;
                         // Projects the cell onto the segment and clamps to 0..1 so the ends are
                         // rounded caps rather than an infinite line.
-                        float tt = System.Math.Clamp(((x - x0) * dx + (y - y0) * dy) / (dx * dx + dy * dy), 0, 1);
+                        float tt = Math.Clamp(((x - x0) * dx + (y - y0) * dy) / (dx * dx + dy * dy), 0, 1);
                         // The x error is scaled by W/H so the rod radius is measured in y units,
                         // giving a round cross-section on a non-square grid.
                         float ex = (x - (x0 + dx * tt)) * W / H, ey = y - (y0 + dy * tt);
                         if (ex * ex + ey * ey < r * r) Log[I(i, j)] = true;
                     }
-                return true;
             }
             Rod(0.28f, 0.95f, 0.66f, 0.86f, 0.045f);
             Rod(0.34f, 0.86f, 0.72f, 0.95f, 0.045f);
@@ -109,9 +108,8 @@ namespace Aura.Logic
             for (float z = 0; z < len; z += 0.7f)
             {
                 float cx = ox + dx * z;
-                // The three aspect factors multiply to W/H, so the vertical step is stretched by
-                // W/H; with the defaults 128/96 that is about 1.33.
-                float cy = oy + dy * z * ((float)W / H) * ((float)H / W) * ((float)W / H);
+                // The vertical step is stretched by W/H; with the defaults 128/96 that is about 1.33.
+                float cy = oy + dy * z * ((float)W / H);
                 int i = (int)cx + 1, j = (int)cy + 1;
                 // The march stops at the first step that leaves the interior, so a jet never wraps
                 // or writes into the halo.
@@ -138,7 +136,7 @@ namespace Aura.Logic
         {
             // The clamp keeps a stalled or very fast frame from taking a huge step; the effective
             // step is 1 to 50 ms.
-            dt = System.Math.Clamp(dt, 0.001f, 0.05f);
+            dt = Math.Clamp(dt, 0.001f, 0.05f);
             // Unlit fires keep a faint 0.03 so logs still drift toward a low target.
             float flame = Lit ? 0.12f + 0.88f * Energy : 0.03f;
 
@@ -151,7 +149,7 @@ namespace Aura.Logic
                     if (!Log[c])
                     {
                         // Combustion: hot fuel burns into heat and soot.
-                        float flow = System.Math.Min(_fuel[c], dt * 2.5f * _t[c]);
+                        float flow = Math.Min(_fuel[c], dt * 2.5f * _t[c]);
                         _fuel[c] -= flow; _t[c] += flow * 1.5f; _s[c] += flow * 0.6f;
                         // Screen y points down, so subtracting from v lifts hot air; soot weighs
                         // against the lift.
@@ -230,17 +228,15 @@ namespace Aura.Logic
 
         void Advect(int bnd, float[] d, float[] d0, float[] u, float[] v, float dt)
         {
-            // The expression reduces to dt, so the back-trace distance is 0.5 * dt * velocity in
-            // cells.
-            float dt0 = dt * W * 0.01f * 100f / W;
+            // The back-trace distance is 0.5 * dt * velocity in cells.
             for (int j = 1; j <= H; j++)
                 for (int i = 1; i <= W; i++)
                 {
                     int c = I(i, j);
                     // Clamping to 0.5..N+0.5 keeps the four bilinear samples inside the padded
                     // grid, including the halo.
-                    float x = System.Math.Clamp(i - u[c] * 0.5f * dt0, 0.5f, W + 0.5f);
-                    float y = System.Math.Clamp(j - v[c] * 0.5f * dt0, 0.5f, H + 0.5f);
+                    float x = Math.Clamp(i - u[c] * 0.5f * dt, 0.5f, W + 0.5f);
+                    float y = Math.Clamp(j - v[c] * 0.5f * dt, 0.5f, H + 0.5f);
                     int i0 = (int)x, j0 = (int)y; float s = x - i0, t = y - j0;
                     d[c] = (1 - s) * ((1 - t) * d0[I(i0, j0)] + t * d0[I(i0, j0 + 1)]) +
                            s * ((1 - t) * d0[I(i0 + 1, j0)] + t * d0[I(i0 + 1, j0 + 1)]);
@@ -292,16 +288,16 @@ namespace Aura.Logic
         public static Rgb Blackbody(float t, Rgb tint)
         {
             // Inputs above 1.6 all map to the same near-white colour.
-            t = System.Math.Clamp(t, 0, 1.6f);
+            t = Math.Clamp(t, 0, 1.6f);
             // Colour stops at 0, 0.25, 0.55 and 0.9; the last band stretches over 0.7 so it
             // reaches white at 1.6.
             Rgb c = t < 0.25f ? Rgb.Lerp(new Rgb(0, 0, 0, 1), new Rgb(0.55f, 0.04f, 0.01f, 1), t / 0.25f)
                   : t < 0.55f ? Rgb.Lerp(new Rgb(0.55f, 0.04f, 0.01f, 1), new Rgb(1f, 0.42f, 0.05f, 1), (t - 0.25f) / 0.3f)
                   : t < 0.9f ? Rgb.Lerp(new Rgb(1f, 0.42f, 0.05f, 1), new Rgb(1f, 0.85f, 0.35f, 1), (t - 0.55f) / 0.35f)
-                  : Rgb.Lerp(new Rgb(1f, 0.85f, 0.35f, 1), new Rgb(1f, 0.97f, 0.85f, 1), System.Math.Clamp((t - 0.9f) / 0.7f, 0, 1));
+                  : Rgb.Lerp(new Rgb(1f, 0.85f, 0.35f, 1), new Rgb(1f, 0.97f, 0.85f, 1), Math.Clamp((t - 0.9f) / 0.7f, 0, 1));
             // The tint only enters above t = 0.6, ramping up to 35% by t = 1.3; taking the max per
             // channel means it can brighten but never darken.
-            return Rgb.Lerp(c, new Rgb(MathF.Max(c.R, tint.R), MathF.Max(c.G, tint.G), MathF.Max(c.B, tint.B), 1), System.Math.Clamp((t - 0.6f) * 0.5f, 0, 0.35f));
+            return Rgb.Lerp(c, new Rgb(MathF.Max(c.R, tint.R), MathF.Max(c.G, tint.G), MathF.Max(c.B, tint.B), 1), Math.Clamp((t - 0.6f) * 0.5f, 0, 0.35f));
         }
 
         /// Renders to premultiplied BGRA bytes at W x H. Dark background: the
@@ -345,10 +341,10 @@ namespace Aura.Logic
                         b = col.B * alpha + 0.09f * sm;
                         a = MathF.Min(1f, alpha + sm);
                     }
-                    dst[o + 0] = (byte)(System.Math.Clamp(b, 0f, 1f) * 255f);
-                    dst[o + 1] = (byte)(System.Math.Clamp(g, 0f, 1f) * 255f);
-                    dst[o + 2] = (byte)(System.Math.Clamp(r, 0f, 1f) * 255f);
-                    dst[o + 3] = (byte)(System.Math.Clamp(a, 0f, 1f) * 255f);
+                    dst[o + 0] = (byte)(Math.Clamp(b, 0f, 1f) * 255f);
+                    dst[o + 1] = (byte)(Math.Clamp(g, 0f, 1f) * 255f);
+                    dst[o + 2] = (byte)(Math.Clamp(r, 0f, 1f) * 255f);
+                    dst[o + 3] = (byte)(Math.Clamp(a, 0f, 1f) * 255f);
                     o += 4;
                 }
         }

@@ -114,7 +114,7 @@ namespace Aura.Logic
 
         public void Step(float dt, float dissipation = 0.992f)
         {
-            dt = System.Math.Clamp(dt, 0.001f, 0.05f);
+            dt = Math.Clamp(dt, 0.001f, 0.05f);
             // Confinement runs before advection so the added swirl is carried and projected in the
             // same frame.
             Vorticity(dt, 0.35f * (W / 160f));
@@ -154,8 +154,8 @@ namespace Aura.Logic
                     int i = I(x, y);
                     // Back-traces one dt of velocity in cell units, clamped so bilinear samples
                     // stay inside the padded grid.
-                    float px = System.Math.Clamp(x - dt * u[i], 0.5f, W + 0.5f);
-                    float py = System.Math.Clamp(y - dt * v[i], 0.5f, H + 0.5f);
+                    float px = Math.Clamp(x - dt * u[i], 0.5f, W + 0.5f);
+                    float py = Math.Clamp(y - dt * v[i], 0.5f, H + 0.5f);
                     int i0 = (int)px, j0 = (int)py;
                     float s1 = px - i0, t1 = py - j0;
                     d[i] = (1 - s1) * ((1 - t1) * d0[I(i0, j0)] + t1 * d0[I(i0, j0 + 1)]) +
@@ -268,9 +268,9 @@ namespace Aura.Logic
                     float R = background.R * (1 - cover) + MathF.Min(1, r * norm);
                     float G = background.G * (1 - cover) + MathF.Min(1, g * norm);
                     float B = background.B * (1 - cover) + MathF.Min(1, b * norm);
-                    dst[o + 0] = (byte)(System.Math.Clamp(B, 0f, 1f) * 255f);
-                    dst[o + 1] = (byte)(System.Math.Clamp(G, 0f, 1f) * 255f);
-                    dst[o + 2] = (byte)(System.Math.Clamp(R, 0f, 1f) * 255f);
+                    dst[o + 0] = (byte)(Math.Clamp(B, 0f, 1f) * 255f);
+                    dst[o + 1] = (byte)(Math.Clamp(G, 0f, 1f) * 255f);
+                    dst[o + 2] = (byte)(Math.Clamp(R, 0f, 1f) * 255f);
                     // The output is always opaque, because the background is blended in here.
                     dst[o + 3] = 255;
                     o += 4;
