@@ -12,7 +12,7 @@ public sealed class TrayIcon : IDisposable
     private const uint CallbackMsg = 0x0400 + 7;        // WM_USER + 7
     private const int IdPause = 1, IdSettings = 2, IdExit = 3, IdStyleBase = 100;
 
-    private readonly System.Threading.Thread _thread;
+    private readonly Thread _thread;
     private nint _hwnd, _icon;
     private uint _taskbarCreated;
     /// <summary>
@@ -30,10 +30,10 @@ public sealed class TrayIcon : IDisposable
 
     public TrayIcon(string iconPath, string tip)
     {
-        _thread = new System.Threading.Thread(() => Run(iconPath, tip)) { IsBackground = true, Name = "Aura tray" };
+        _thread = new Thread(() => Run(iconPath, tip)) { IsBackground = true, Name = "Aura tray" };
         // The window and its menus must live on one thread that pumps messages, hence a dedicated
         // STA thread.
-        _thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 

@@ -8,12 +8,12 @@ namespace Aura.Logic;
 /// </summary>
 public sealed class LightningStorm
 {
-    readonly System.Random _rng;
+    readonly Random _rng;
     double _lastFlicker;
     float _jitter = 1f;
     int _color;
 
-    public LightningStorm(int seed = 7) => _rng = new System.Random(seed);
+    public LightningStorm(int seed = 7) => _rng = new Random(seed);
 
     public List<Bolt> Bolts { get; } = new();
     public float Flash { get; private set; }               // global ambient flash 0..1
@@ -22,7 +22,7 @@ public sealed class LightningStorm
     float R(float a, float b) => a + (float)_rng.NextDouble() * (b - a);
 
     // fractal lightning: midpoint displacement plus growing forks
-    public static List<BoltSegment> Generate(System.Random rng, Vector2 from, Vector2 to, float width, int forksLeft, float jag, int depth = 0)
+    public static List<BoltSegment> Generate(Random rng, Vector2 from, Vector2 to, float width, int forksLeft, float jag, int depth = 0)
     {
         var segs = new List<BoltSegment>();
         var pts = new List<Vector2> { from, to };

@@ -12,7 +12,7 @@ public static class PaletteExtractor
         int step = Math.Max(1, (int)MathF.Sqrt((width * height) / 6000f));
         // 4-bit quantized histogram with accumulators
         var count = new float[4096];
-        var rs = new float[4096]; var gs = new float[4096]; var bs2 = new float[4096];
+        var rs = new float[4096]; var gs = new float[4096]; var bs = new float[4096];
         for (int y = 0; y < height; y += step)
             for (int x = 0; x < width; x += step)
             {
@@ -23,7 +23,7 @@ public static class PaletteExtractor
                 // Four bits per channel give 4096 bins; each bin stores sums so its mean colour
                 // can be rebuilt.
                 int k = (r >> 4) << 8 | (g >> 4) << 4 | (b >> 4);
-                count[k]++; rs[k] += r; gs[k] += g; bs2[k] += b;
+                count[k]++; rs[k] += r; gs[k] += g; bs[k] += b;
             }
 
         // score bins: prevalence * saturation encouraging mid-bright colors
@@ -32,7 +32,7 @@ public static class PaletteExtractor
         for (int k = 0; k < 4096; k++)
         {
             if (count[k] == 0) continue;
-            var c = Rgb.FromBytes((byte)(rs[k] / count[k]), (byte)(gs[k] / count[k]), (byte)(bs2[k] / count[k]));
+            var c = Rgb.FromBytes((byte)(rs[k] / count[k]), (byte)(gs[k] / count[k]), (byte)(bs[k] / count[k]));
             c.ToHsv(out _, out float sat, out float val);
             // The brightness term peaks at about 0.55 and falls toward black and white, while
             // squared saturation favours vivid bins.
