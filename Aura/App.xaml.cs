@@ -33,7 +33,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         this.UnhandledException += (_, e) => { e.Handled = true; };
         AppDomain.CurrentDomain.UnhandledException += (_, _) => Engine?.Stop(1500);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Engine?.Stop(1500);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) => e.SetObserved();
+        TaskScheduler.UnobservedTaskException += (_, e) => e.SetObserved();
     }
     static void Out(string s) { try { Console.WriteLine(s); Console.Out.Flush(); } catch { } }
 
@@ -42,8 +42,8 @@ public partial class App : Microsoft.UI.Xaml.Application
         Dispatcher = DispatcherQueue.GetForCurrentThread();
         var argv = Program.Args;
 
-        var env = EngineOptions.Parse(argv);
-        TestInstance = env.TestInstance;
+        var opts = EngineOptions.Parse(argv);
+        TestInstance = opts.TestInstance;
         bool existed;
         if (TestInstance)
         {
@@ -59,12 +59,12 @@ public partial class App : Microsoft.UI.Xaml.Application
         if (si >= 0 && si + 1 < argv.Length && TryStyle(argv[si + 1], out var st))
             Settings.Style = st;
         if (argv.Contains("--fps60")) Settings.FrameRate = 60;
-        if (TestInstance && env.Windowed.HasValue)
+        if (TestInstance && opts.Windowed.HasValue)
         { Settings.PauseOnFullscreen = false; Settings.PauseOnBatterySaver = false; }
-        env.Log = Out;
-        WallpaperHost.RefreshDesktop((nint)0, false);
+        opts.Log = Out;
+        WallpaperHost.RefreshDesktop(0, false);
 
-        _opts = env;
+        _opts = opts;
 
         if (Settings.Enabled || TestInstance)
             StartEngine();

@@ -77,12 +77,12 @@ public sealed class MainWindow : Window
         Grid.SetColumn(titles, 1);
         head.Children.Add(titles);
 
-        var head2 = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
-        head2.Children.Add(new TextBlock { Text = "Live wallpaper", VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeights.SemiBold });
+        var onOff = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
+        onOff.Children.Add(new TextBlock { Text = "Live wallpaper", VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeights.SemiBold });
         _enabled.OnContent = "On"; _enabled.OffContent = "Off";
-        head2.Children.Add(_enabled);
-        Grid.SetColumn(head2, 2);
-        head.Children.Add(head2);
+        onOff.Children.Add(_enabled);
+        Grid.SetColumn(onOff, 2);
+        head.Children.Add(onOff);
         page.Children.Add(head);
 
         // --- The wallpaper styles ---
