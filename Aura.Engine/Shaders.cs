@@ -61,7 +61,7 @@ O VS(uint vid : SV_VertexID)
 float4 PS(O i) : SV_Target
 {
     float3 col = art.Sample(smp, i.uv).rgb;
-    float3 L = normalize(Light.xyz - i.wp); float3 V = normalize(CamR.w * 0 + float3(0, 0, -5) - i.wp);
+    float3 L = normalize(Light.xyz - i.wp); float3 V = normalize(float3(0, 0, -5) - i.wp);
     float3 N = normalize(i.n); if (dot(N, V) < 0) N = -N;
     float diff = saturate(dot(N, L)) * 0.75 + 0.35;
     float spec = pow(saturate(dot(N, normalize(L + V))), 40) * 0.6;
